@@ -9,6 +9,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using UnityEngine;
 
 namespace NorreRel
@@ -42,6 +43,8 @@ namespace NorreRel
         internal static ConfigEntry<string> DiscordWebhookUrl;
         internal static ConfigEntry<bool> DiscordIncludePlayerId;
         internal static SnapshotStore Store;
+        private static readonly HttpClient Discord = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+        private static Task _discordPosts = Task.CompletedTask;
         private Harmony _harmony;
 
         private void Awake()
@@ -90,6 +93,24 @@ namespace NorreRel
         private void OnDestroy()
         {
             _harmony?.UnpatchAll(Guid);
+            // Notifications still on their way are delivered before the plug-in unloads.
+            _discordPosts.Wait();
+        }
+
+        internal static void NotifyRefusal(IntegrityIncident incident)
+        {
+            if (!DiscordEnabled.Value || string.IsNullOrWhiteSpace(DiscordWebhookUrl.Value)) return;
+            var content = $"{Name} refused {incident.CharacterName}" + (DiscordIncludePlayerId.Value ? $" (player {incident.PlayerId})" : string.Empty) + $": {incident.ReasonCode}. {incident.Evidence}";
+            var body = new StringContent("{\"content\":" + Admission.ToJson(content) + "}", Encoding.UTF8, "application/json");
+            var url = DiscordWebhookUrl.Value;
+            // Posts go out one after another off the game's thread, so Update never waits for Discord.
+            _discordPosts = _discordPosts.ContinueWith(_ => PostDiscord(url, body)).Unwrap();
+        }
+
+        private static async Task PostDiscord(string url, HttpContent body)
+        {
+            try { using (var response = await Discord.PostAsync(url, body)) response.EnsureSuccessStatusCode(); }
+            catch (Exception ex) { Log.LogWarning($"Discord notification failed: {ex.GetType().Name}: {ex.Message}"); }
         }
 
         private static void NormalizeConfig()
@@ -425,6 +446,7 @@ namespace NorreRel
 
         internal static void Capture(Player player, string source)
         {
+            if (!Admission.IsAdmitted(player)) return;
             var playerId = player.GetPlayerID();
             var playerIdentity = playerId.ToString();
             string canonicalPlayerId;

@@ -274,10 +274,9 @@ namespace NorreRel
 
         private void RotateBackups(string playerId)
         {
-            // Only slots up to 3 are rotated, so for _backupCount above 3 the higher candidate
-            // paths read by LoadUnsafe are never filled by this method.
-            if (_backupCount >= 3) MoveIfExists(GetBackupPath(playerId, 2), GetBackupPath(playerId, 3));
-            if (_backupCount >= 2) MoveIfExists(GetBackupPath(playerId, 1), GetBackupPath(playerId, 2));
+            // Slots shift from the oldest down to slot 2, up to _backupCount, so every candidate
+            // path read by LoadUnsafe is filled in turn.
+            for (int index = _backupCount; index >= 2; index--) MoveIfExists(GetBackupPath(playerId, index - 1), GetBackupPath(playerId, index));
         }
 
         private void ReplaceWithMove(string temp, string path, string playerId)
