@@ -451,11 +451,11 @@ namespace NorreRel
             var playerIdentity = playerId.ToString();
             string canonicalPlayerId;
             var previous = Plugin.Store.LoadForPlayer(playerIdentity, player.GetPlayerName(), out canonicalPlayerId);
-            var baselineRevision = Revisions.TryGetValue(playerIdentity, out var revision) ? revision : previous != null ? previous.Revision : 0L;
+            var baselineRevision = Revisions.TryGetValue(canonicalPlayerId, out var revision) ? revision : previous != null ? previous.Revision : 0L;
             var snapshot = SnapshotCanonicalizer.FromPlayer(player, Plugin.Store.ServerId, baselineRevision + 1L);
             if (Plugin.Store.Save(snapshot))
             {
-                Revisions[playerIdentity] = snapshot.Revision;
+                Revisions[canonicalPlayerId] = snapshot.Revision;
                 Plugin.Log.LogDebug($"Saved {source} snapshot for {SafePlayer(player)} revision {snapshot.Revision} hash {snapshot.ContentHash}.");
             }
             else
