@@ -152,7 +152,7 @@ namespace NorreRel
             }
             else if (stored != null)
                 Finding(peer, state, incoming, stored, "InventoryMismatch", SnapshotCanonicalizer.DescribeUnexpectedItems(stored, incoming));
-            else if (Plugin.AllowNewCharacters.Value && (incoming.Items.Count == 0 ? Plugin.AllowEmptyStarterInventory.Value : incoming.Items.All(item => Plugin.StarterItems.Value.Split(',').Any(name => name.Trim() == item.Name))))
+            else if (Plugin.AllowNewCharacters.Value && IsStarterInventory(incoming))
             {
                 incoming.PlayerId = playerId;
                 incoming.Revision = 1L;
@@ -162,6 +162,12 @@ namespace NorreRel
             }
             else
                 Finding(peer, state, incoming, null, Plugin.AllowNewCharacters.Value ? "NotStarterInventory" : "NewCharacterNotAllowed", SnapshotCanonicalizer.DescribeInventory(incoming));
+        }
+
+        private static bool IsStarterInventory(InventorySnapshot incoming)
+        {
+            var starterItems = Plugin.StarterItems.Value.Split(',').Select(name => name.Trim());
+            return incoming.Items.Count == 0 ? Plugin.AllowEmptyStarterInventory.Value : incoming.Items.All(item => starterItems.Contains(item.Name, StringComparer.Ordinal));
         }
 
         // A finding against a stored snapshot follows RestorePolicy under Enforce; any other refuses.

@@ -274,8 +274,8 @@ namespace NorreRel
 
         private void RotateBackups(string playerId)
         {
-            // Slots shift from the oldest down to slot 2, up to _backupCount, so every candidate
-            // path read by LoadUnsafe is filled in turn.
+            // Each slot from _backupCount down to 2 takes the one below it, so every candidate
+            // path read by LoadUnsafe is filled in turn and slot 1 is left free.
             for (int index = _backupCount; index >= 2; index--) MoveIfExists(GetBackupPath(playerId, index - 1), GetBackupPath(playerId, index));
         }
 

@@ -44,6 +44,15 @@ namespace NorreRel.Tests
             return playerId;
         }
 
+        // Enrols a character, lets it leave, and brings it back with one more item.
+        private static long Return(Host host, string name, string extra, params string[] items)
+        {
+            var playerId = Join(host, name, items);
+            host.Leave();
+            Join(host, name, playerId, items.Concat(new[] { extra }).ToArray());
+            return playerId;
+        }
+
         private static void Add(Host host, string item) { host.Player.GetInventory().AddItem(Host.Item(item)); }
 
         private JsonElement Record(long playerId, string slot = "", string folder = null)
@@ -88,7 +97,7 @@ namespace NorreRel.Tests
             Add(second, "$item_wood:2");
             second.Leave();
             Assert.Contains("$item_wood", Names(Record(playerId, folder: shared)));
-            Assert.Single(Directory.GetFiles(Path.Combine(shared, "players"), "*.json").Where(f => !f.Contains(".bak")));
+            Assert.Single(Directory.GetFiles(Path.Combine(shared, "players"), "*.json"), f => !f.Contains(".bak"));
         }
 
         [Fact]
@@ -158,9 +167,7 @@ namespace NorreRel.Tests
         public void A_mismatch_under_AuditOnly_is_recorded_and_the_player_stays()
         {
             var host = Start();
-            var playerId = Join(host, "Leif", "$item_torch");
-            host.Leave();
-            Join(host, "Leif", playerId, "$item_torch", "$item_coins:50");
+            Return(host, "Leif", "$item_coins:50", "$item_torch");
             Assert.True(host.Connected);
             Assert.Equal("Admitted", Text(Incident(), "Status"));
             Assert.Equal("50x Coins", Text(Incident(), "Evidence"));
@@ -170,9 +177,7 @@ namespace NorreRel.Tests
         public void A_mismatch_under_Enforce_refuses_the_player_and_is_never_captured()
         {
             var host = Start("[General]", Enforce);
-            var playerId = Join(host, "Gunnar", "$item_torch");
-            host.Leave();
-            Join(host, "Gunnar", playerId, "$item_torch", "$item_coins:50");
+            var playerId = Return(host, "Gunnar", "$item_coins:50", "$item_torch");
             host.Run(20f);
             host.Leave();
             Assert.Equal("Open", Text(Incident(), "Status"));
@@ -201,9 +206,7 @@ namespace NorreRel.Tests
         public void RestoreLastKnownGood_rebuilds_the_stored_inventory_and_admits_the_player()
         {
             var host = Start(Restore);
-            var playerId = Join(host, "Ingrid", "$item_wood:10", "$item_stone:5");
-            host.Leave();
-            Join(host, "Ingrid", playerId, "$item_wood:10", "$item_stone:5", "$item_coins:99");
+            Return(host, "Ingrid", "$item_coins:99", "$item_wood:10", "$item_stone:5");
             Assert.True(host.Connected);
             Assert.Equal(new[] { "$item_stone", "$item_wood" }, host.Player.GetInventory().GetAllItems().Select(i => i.m_shared.m_name).OrderBy(n => n));
             Assert.Equal("Restored", Text(Incident(), "Status"));
@@ -213,9 +216,7 @@ namespace NorreRel.Tests
         public void RestoreLastKnownGood_holds_the_player_when_an_item_cannot_be_rebuilt()
         {
             var host = Start(Restore);
-            var playerId = Join(host, "Halla", "$item_wood:10", "$item_mystery");
-            host.Leave();
-            Join(host, "Halla", playerId, "$item_wood:10", "$item_mystery", "$item_coins:99");
+            Return(host, "Halla", "$item_coins:99", "$item_wood:10", "$item_mystery");
             Assert.False(host.Connected);
             Assert.Equal(3, host.Player.GetInventory().GetAllItems().Count);
             Assert.Equal("Open", Text(Incident(), "Status"));
