@@ -341,6 +341,7 @@ namespace NorreRel
         private sealed class CheckpointRequest
         {
             internal Player Player;
+            internal string PlayerId;
             internal string Source;
         }
 
@@ -418,7 +419,7 @@ namespace NorreRel
             if (player == null) return;
             var id = player.GetPlayerID().ToString();
             if (!QueuedPlayers.Add(id)) return;
-            Queue.Enqueue(new CheckpointRequest { Player = player, Source = source });
+            Queue.Enqueue(new CheckpointRequest { Player = player, PlayerId = id, Source = source });
         }
 
         internal static void ProcessQueue(int budget)
@@ -426,7 +427,7 @@ namespace NorreRel
             for (var i = 0; i < Math.Max(1, budget) && Queue.Count > 0; i++)
             {
                 var request = Queue.Dequeue();
-                var id = request.Player == null ? string.Empty : request.Player.GetPlayerID().ToString();
+                var id = request.PlayerId;
                 if (!string.IsNullOrWhiteSpace(id)) QueuedPlayers.Remove(id);
                 if (request.Player == null) continue;
                 try { Capture(request.Player, request.Source); }
@@ -451,7 +452,7 @@ namespace NorreRel
             var playerIdentity = playerId.ToString();
             string canonicalPlayerId;
             var previous = Plugin.Store.LoadForPlayer(playerIdentity, player.GetPlayerName(), out canonicalPlayerId);
-            var baselineRevision = Revisions.TryGetValue(canonicalPlayerId, out var revision) ? revision : previous != null ? previous.Revision : 0L;
+            var baselineRevision = Math.Max(Revisions.TryGetValue(canonicalPlayerId, out var revision) ? revision : 0L, previous != null ? previous.Revision : 0L);
             var snapshot = SnapshotCanonicalizer.FromPlayer(player, Plugin.Store.ServerId, baselineRevision + 1L);
             if (Plugin.Store.Save(snapshot))
             {

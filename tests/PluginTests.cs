@@ -2,6 +2,7 @@ using NorreRel.Example;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -98,6 +99,16 @@ namespace NorreRel.Tests
             second.Leave();
             Assert.Contains("$item_wood", Names(Record(playerId, folder: shared)));
             Assert.Single(Directory.GetFiles(Path.Combine(shared, "players"), "*.json"), f => !f.Contains(".bak"));
+            // Node a, in its own process, plays the character on; node b then captures over its newer revisions.
+            using (var nodeA = Process.Start(new ProcessStartInfo("dotnet", new[] { typeof(Host).Assembly.Location, Path.Combine(_folder, "a"), "Ulf", playerId.ToString(), "$item_torch", "$item_wood:2" }) { RedirectStandardOutput = true }))
+            {
+                nodeA.StandardOutput.ReadToEnd();
+                nodeA.WaitForExit();
+            }
+            Join(second, "Ulf", playerId + 500, "$item_torch", "$item_wood:2");
+            Add(second, "$item_resin:4");
+            second.Leave();
+            Assert.Contains("$item_resin", Names(Record(playerId, folder: shared)));
         }
 
         [Fact]
