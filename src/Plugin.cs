@@ -427,7 +427,8 @@ namespace NorreRel
             for (var i = 0; i < Math.Max(1, budget) && Queue.Count > 0; i++)
             {
                 var request = Queue.Dequeue();
-                QueuedPlayers.Remove(request.PlayerId);
+                var id = request.PlayerId;
+                if (!string.IsNullOrWhiteSpace(id)) QueuedPlayers.Remove(id);
                 if (request.Player == null) continue;
                 try { Capture(request.Player, request.Source); }
                 catch (Exception ex) { Plugin.Log.LogWarning($"Snapshot failed for {SafePlayer(request.Player)}: {ex.GetType().Name}: {ex.Message}"); }
