@@ -448,10 +448,9 @@ namespace NorreRel
         internal static void Capture(Player player, string source)
         {
             if (!Admission.IsAdmitted(player)) return;
-            var playerId = player.GetPlayerID();
-            var playerIdentity = playerId.ToString();
+            var playerId = player.GetPlayerID().ToString();
             string canonicalPlayerId;
-            var previous = Plugin.Store.LoadForPlayer(playerIdentity, player.GetPlayerName(), out canonicalPlayerId);
+            var previous = Plugin.Store.LoadForPlayer(playerId, player.GetPlayerName(), out canonicalPlayerId);
             var baselineRevision = Math.Max(Revisions.TryGetValue(canonicalPlayerId, out var revision) ? revision : 0L, previous != null ? previous.Revision : 0L);
             var snapshot = SnapshotCanonicalizer.FromPlayer(player, Plugin.Store.ServerId, baselineRevision + 1L);
             if (Plugin.Store.Save(snapshot))
