@@ -427,8 +427,7 @@ namespace NorreRel
             for (var i = 0; i < Math.Max(1, budget) && Queue.Count > 0; i++)
             {
                 var request = Queue.Dequeue();
-                var id = request.PlayerId;
-                if (!string.IsNullOrWhiteSpace(id)) QueuedPlayers.Remove(id);
+                if (!string.IsNullOrWhiteSpace(request.PlayerId)) QueuedPlayers.Remove(request.PlayerId);
                 if (request.Player == null) continue;
                 try { Capture(request.Player, request.Source); }
                 catch (Exception ex) { Plugin.Log.LogWarning($"Snapshot failed for {SafePlayer(request.Player)}: {ex.GetType().Name}: {ex.Message}"); }
